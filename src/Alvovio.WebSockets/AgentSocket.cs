@@ -195,7 +195,7 @@ namespace Alvovio.WebSockets
       AddSocket(null, localEp);
     }
 
-    protected void AddSocket(EndPoint remoteEp, EndPoint localEp)
+    protected void AddSocket(EndPoint remoteEp, EndPoint localEp = null)
     {
       _remoteAddress = remoteEp;
       _localAddress = localEp;

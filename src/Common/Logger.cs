@@ -7,7 +7,7 @@ namespace Alvovio.WebSockets
   {
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     [System.Runtime.TargetedPatchingOptOut("Performance critical")]
-    public static bool IsDebugSeverity(this ILogger me, int severity) => severity <= me.SeverityLevel && me.IsDebug;
+    public static bool IsDebugSeverity(this ILogger me, int severity = 1) => severity <= me.SeverityLevel && me.IsDebug;
   }
 
   public class Logger : LoggerBase

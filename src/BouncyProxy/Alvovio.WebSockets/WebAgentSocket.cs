@@ -1,7 +1,5 @@
 #region Usings
 
-using Alvovio.LockTitanium.Containers;
-using Alvovio.WebSockets.WCF;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -67,6 +65,13 @@ namespace Alvovio.WebSockets
             InitTimeout(timeout);
         }
 
+
+        public WebAgentSocket(Guid? socketGuid = null, int httpPort = 0, TimeSpan timeout = default)
+            : base(socketGuid ?? Guid.NewGuid())
+        {
+            _httpPort = httpPort;
+            InitTimeout(timeout);
+        }
 
         public WebAgentSocket(
            int maximumConnections,
@@ -522,7 +527,7 @@ namespace Alvovio.WebSockets
         {
             if (_httpListener == null) throw new Exception("There is no opened listener.");
             _httpListener.Prefixes.Add(url.EndsWith("/") ? url : (url + "/"));
-            Logger.Default.LogInfo("Additional listening on " + url, nameof(WebListenAgentSocket));
+            Logger.Default.LogInfo("Additional listening on " + url, nameof(WebAgentSocket));
         }
 
         private void ListenImpl(string url)
@@ -540,7 +545,7 @@ namespace Alvovio.WebSockets
             }
 
 
-            Logger.Default.LogInfo("Listening on " + _url, nameof(WebListenAgentSocket));
+            Logger.Default.LogInfo("Listening on " + _url, nameof(WebAgentSocket));
             Listen(new IPEndPoint(IPAddress.Any, _localPort));
         }
 
@@ -596,7 +601,7 @@ namespace Alvovio.WebSockets
                         if (!IsSupported)
                         {
                             httpCtx.Response.Headers.Add("X-SMP-NSError", "8004200F");
-                            if(Logger.Default.IsDebugSeverity(1)) Logger.Default.LogDebug("WebSockets are not supported by current platform, ws request from=" + httpCtx.Request.GetRemoteAddress(), nameof(WebListenAgentSocket));
+                            if(Logger.Default.IsDebugSeverity(1)) Logger.Default.LogDebug("WebSockets are not supported by current platform, ws request from=" + httpCtx.Request.GetRemoteAddress(), nameof(WebAgentSocket));
                         }
                         else
                         {

@@ -78,7 +78,7 @@ namespace Alvovio.WebSockets
             Log(LogType.Error, message, source ?? _defaultSource);
         }
 
-        public void LogException(string message, Exception ex, string source = null, LogType logType = LogType.Error)
+        public void LogException(string message, Exception ex = null, string source = null, LogType logType = LogType.Error)
         {
             if ((Severities & logType) == 0) return;
             Log(logType, BuildExceptionMessage(message, ex), source);
