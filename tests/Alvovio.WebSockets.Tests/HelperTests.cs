@@ -12,6 +12,11 @@ namespace Alvovio.WebSockets.Tests
 {
     public class HelperTests
     {
+        public HelperTests()
+        {
+            TestHost.Install();
+        }
+
         private class OtherEndPoint : EndPoint
         {
         }
@@ -19,10 +24,10 @@ namespace Alvovio.WebSockets.Tests
         [Fact]
         public async Task TimeoutCheckerCancelsTheTokenAfterTheIdleTimeOnly()
         {
-            var token = new TimeoutChecker(1).GetToken();
+            var token = new TimeoutChecker(2).GetToken();
             await Task.Delay(300);
             Assert.False(token.IsCancellationRequested);
-            await Task.Delay(2500);
+            await Task.Delay(4000);
             Assert.True(token.IsCancellationRequested);
         }
 

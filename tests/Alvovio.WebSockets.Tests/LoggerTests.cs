@@ -50,11 +50,11 @@ namespace Alvovio.WebSockets.Tests
         [Fact]
         public void DefaultLoggerGetsTheLibrarysMessages()
         {
-            TestLog.Install();
+            TestHost.Install();
             var socket = new WebAgentSocket(Guid.NewGuid());
             socket.Listen(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 1));
             socket.Dispose();
-            Assert.Contains(TestLog.Lines, line => line.StartsWith("Debug AgentSocket: Socket closed, local=127.0.0.1:1"));
+            Assert.Contains(TestHost.Lines, line => line.StartsWith("Debug AgentSocket: Socket closed, local=127.0.0.1:1"));
         }
     }
 }

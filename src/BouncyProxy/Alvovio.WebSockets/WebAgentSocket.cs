@@ -36,7 +36,7 @@ namespace Alvovio.WebSockets
         {
             try
             {
-                var customAssembly = Assembly.Load("System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
+                var customAssembly = typeof(HttpListener).Assembly;
                 var type = customAssembly?.GetType("System.Net.WebSockets.WebSocketProtocolComponent");
                 var prop = type?.GetProperty("IsSupported", BindingFlags.Static | BindingFlags.NonPublic);
                 var res = prop?.GetValue(null);
