@@ -1,7 +1,10 @@
+using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Threading;
+using Xunit;
 
 namespace Alvovio.WebSockets.Tests
 {
@@ -22,6 +25,29 @@ namespace Alvovio.WebSockets.Tests
                 Logger.SetDefault(new Logger((type, message, source) => Lines.Enqueue(type + " " + source + ": " + message),
                     () => LogType.Debug | LogType.Trace | LogType.Info | LogType.Warning | LogType.Error, () => 3));
             }
+        }
+
+        /// <summary>
+        /// Closes the client as agents do, with the accepted end receiving: a web socket's close waits for the peer's answer.
+        /// The peer's receive ends with the close, or with nothing where it refuses the close status Empty as a protocol error.
+        /// </summary>
+        public static void CloseWhileReceiving(WebAgentSocket client, IAgentSocket accepted)
+        {
+            var closing = ((WebAgentSocket) accepted).ReceiveAsync(new ArraySegment<byte>(new byte[10]));
+            client.Close();
+            Assert.True(((IAsyncResult) closing).AsyncWaitHandle.WaitOne(10000));
+            Assert.True(closing.Result == null || closing.Result.MessageType == WebSocketMessageType.Close);
+            Assert.False(client.Connected || accepted.Connected);
+        }
+
+        /// <summary>
+        /// Ends an accept once it is done: the web and mixed sockets' EndAccept hands back what has been accepted so far.
+        /// </summary>
+        public static IAgentSocket EndAcceptWhenDone(IAgentSocket acceptor)
+        {
+            var result = acceptor.BeginAccept(null, null);
+            Assert.True(result.AsyncWaitHandle.WaitOne(10000));
+            return acceptor.EndAccept(result);
         }
 
         public static int FreePort()

@@ -38,19 +38,6 @@ namespace Alvovio.WebSockets.Tests
             return Encoding.ASCII.GetString(buffer, 0, result.Count);
         }
 
-        /// <summary>
-        /// Closes the client as agents do, with the accepted end receiving: a web socket's close waits for the peer's answer.
-        /// The peer's receive ends with the close, or with nothing where it refuses the close status Empty as a protocol error.
-        /// </summary>
-        private static void CloseWhileReceiving(WebAgentSocket client, IAgentSocket accepted)
-        {
-            var closing = ((WebAgentSocket) accepted).ReceiveAsync(new ArraySegment<byte>(new byte[10]));
-            client.Close();
-            Assert.True(((IAsyncResult) closing).AsyncWaitHandle.WaitOne(10000));
-            Assert.True(closing.Result == null || closing.Result.MessageType == WebSocketMessageType.Close);
-            Assert.False(client.Connected || accepted.Connected);
-        }
-
         [Fact]
         public void ListenerAcceptsAClientAndBothSendAndReceive()
         {
@@ -67,7 +54,7 @@ namespace Alvovio.WebSockets.Tests
             Assert.Equal("byelo", Encoding.ASCII.GetString(buffer, 0, 5));
             Assert.Equal(1, listener.WSAccepted);
             Assert.Equal(0, listener.InQueue);
-            CloseWhileReceiving(client, accepted);
+            TestHost.CloseWhileReceiving(client, accepted);
             listener.Close();
             Assert.False(listener.Connected);
         }
@@ -91,7 +78,7 @@ namespace Alvovio.WebSockets.Tests
             Assert.True(((WebAgentSocket.IWebAgentSocketAsyncResult) receiveResult).EndOfMessage);
             Assert.Equal(3, accepted.EndReceive(receiveResult));
             Assert.Equal("abc", Encoding.ASCII.GetString(buffer, 4, 3));
-            CloseWhileReceiving(client, accepted);
+            TestHost.CloseWhileReceiving(client, accepted);
             listener.Close();
         }
 
@@ -131,7 +118,7 @@ namespace Alvovio.WebSockets.Tests
             Assert.Contains("peer=127.0.0.1:", accepted.ToString());
             Assert.Contains("local=0.0.0.0:" + port + ", acceptor", accepted.ToString());
 
-            CloseWhileReceiving(client, accepted);
+            TestHost.CloseWhileReceiving(client, accepted);
             listener.Close();
         }
 
@@ -142,7 +129,7 @@ namespace Alvovio.WebSockets.Tests
         }
 
         [Fact]
-        public async Task ListenerWithAMaximumRefusesTheClientPastIt()
+        public async Task ListenerWithAMaximumRefusesTheClientPastItUntilOneCloses()
         {
             var (listener, port) = Listen(new WebAgentSocket(1));
             var first = Connect(port);
@@ -153,7 +140,10 @@ namespace Alvovio.WebSockets.Tests
             Assert.True(refused == null || refused.MessageType == WebSocketMessageType.Close);
             Assert.Equal(1, listener.WSAccepted);
             second.Close();
-            CloseWhileReceiving(first, accepted);
+            TestHost.CloseWhileReceiving(first, accepted);
+            var third = Connect(port);
+            TestHost.CloseWhileReceiving(third, listener.Accept());
+            Assert.Equal(2, listener.WSAccepted);
             listener.Close();
         }
 
@@ -170,7 +160,7 @@ namespace Alvovio.WebSockets.Tests
             await client.ConnectAsync(new DnsEndPoint("localhost", otherPort), "other", null);
             var accepted = await accepting;
             Assert.Equal(client.SocketGuid, accepted.SocketGuid);
-            CloseWhileReceiving(client, accepted);
+            TestHost.CloseWhileReceiving(client, accepted);
             await Assert.ThrowsAnyAsync<Exception>(() => new WebAgentSocket().ConnectAsync(new DnsEndPoint("localhost", otherPort), "unknown", null));
             listener.Close();
         }

@@ -21,7 +21,7 @@ namespace Alvovio.WebSockets
         public MixedServerAgentSocket(AddressFamily addressFamily, SocketType socketType, ProtocolType protocolType)
         {
             _nativeSocket = new NativeAgentSocket(addressFamily, socketType, protocolType);
-            _webSocket = new WebAgentSocket(null);
+            _webSocket = new WebAgentSocket(null, AgentSocket.Port.Value);
         }
 
         private class AsyncResult : System.IAsyncResult
