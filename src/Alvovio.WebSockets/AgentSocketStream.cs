@@ -253,7 +253,8 @@ namespace Alvovio.WebSockets
     {
       lock (_continuations)
       {
-        _continuations.Add(continuation);
+        if (_end) Task.Run(continuation);
+        else _continuations.Add(continuation);
       }
     }
 
@@ -292,7 +293,7 @@ namespace Alvovio.WebSockets
       int res = await base.ReadAsync(buff.Array, buff.Offset, buff.Count).ConfigureAwait(false);
       asyncRes.Size = res;
       asyncRes.CompleteEvent.Set();
-      callback(asyncRes);
+      callback?.Invoke(asyncRes);
     }
 
     public override int EndRead(System.IAsyncResult asyncResult)
@@ -300,6 +301,7 @@ namespace Alvovio.WebSockets
       var asyncRes = asyncResult as AgentSocketStreamResult;
       if (asyncRes != null)
       {
+        asyncRes.CompleteEvent.WaitOne();
         asyncRes.CompleteEvent.Dispose();
         return asyncRes.Size;
       }

@@ -47,11 +47,11 @@ namespace Alvovio.WebSockets
             return _segments.Pop();
         }
       }
-      if (_globalBuff.Length != NextOffset)
+      if (_globalBuff.Length > NextOffset)
       {
-        ArraySegment <byte> res = GetBuff(NextOffset);
-        Interlocked.Add(ref _nextOffset, SendBufferSize);
-        return res;
+        int off = Interlocked.Add(ref _nextOffset, SendBufferSize) - SendBufferSize;
+        if (off < _globalBuff.Length)
+          return GetBuff(off);
       }
       return new ArraySegment <byte>(new byte[SendBufferSize]);
     }

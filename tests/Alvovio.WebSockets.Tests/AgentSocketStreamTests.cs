@@ -63,6 +63,8 @@ namespace Alvovio.WebSockets.Tests
             Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(5000)));
             Assert.Equal(10, await done.Task);
             Assert.Equal(Data, buffer.Skip(2).Take(10).ToArray());
+            var again = new AgentSocketStream(Data);
+            Assert.Equal(10, again.EndRead(again.BeginRead(buffer, 0, 20, null, null)));
         }
 
         [Fact]
@@ -75,6 +77,9 @@ namespace Alvovio.WebSockets.Tests
             await stream.SeekToEnd();
             Assert.Same(waiting, await Task.WhenAny(waiting, Task.Delay(5000)));
             Assert.Equal(10, stream.Position);
+            var late = new TaskCompletionSource<bool>();
+            stream.OnCompleted(() => late.SetResult(true));
+            Assert.Same(late.Task, await Task.WhenAny(late.Task, Task.Delay(5000)));
         }
 
         [Fact]

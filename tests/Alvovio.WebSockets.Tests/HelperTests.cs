@@ -55,6 +55,19 @@ namespace Alvovio.WebSockets.Tests
             pool.ReleaseBuff(new ArraySegment<byte>());
             pool.ReleaseBuff(first);
             Assert.Equal(first, pool.GetBuff());
+
+            for (var round = 0; round < 10; round++)
+            {
+                var shared = new BufferPool(4000);
+                var gate = new Barrier(2);
+                var takers = Enumerable.Range(0, 2).Select(_ => Task.Run(() =>
+                {
+                    gate.SignalAndWait();
+                    return Enumerable.Range(0, 2000).Select(i => shared.GetBuff()).ToList();
+                })).ToArray();
+                var offsets = takers.SelectMany(taker => taker.Result).Select(b => b.Offset).OrderBy(o => o);
+                Assert.Equal(Enumerable.Range(0, 4000).Select(i => i * BufferPool.SendBufferSize), offsets);
+            }
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace Alvovio.WebSockets.Tests
         }
 
         /// <summary>
-        /// Ends an accept once it is done: the web and mixed sockets' EndAccept hands back what has been accepted so far.
+        /// Ends an accept once its handle is signalled, so that a socket that never arrives fails the test instead of blocking it.
         /// </summary>
         public static IAgentSocket EndAcceptWhenDone(IAgentSocket acceptor)
         {

@@ -19,9 +19,11 @@ namespace Alvovio.WebSockets.Tests
         {
             public readonly ConcurrentQueue<string> Received = new ConcurrentQueue<string>();
             public readonly ConcurrentQueue<WebAgentSocket> Removed = new ConcurrentQueue<WebAgentSocket>();
+            public bool Refuse;
 
             public Task<IAgentDataReceiver> CreateReceiver(WebAgentSocket agentSocket, IAgentDataSender sender)
             {
+                if (Refuse) throw new InvalidOperationException("no receiver for " + agentSocket.SocketGuid);
                 return Task.FromResult<IAgentDataReceiver>(new Receiver(this, agentSocket.SocketGuid, sender));
             }
 
@@ -107,6 +109,31 @@ namespace Alvovio.WebSockets.Tests
             server.Stop();
             Assert.False(server.Started);
             Assert.Equal(new[] { "start", "stop" }, events);
+        }
+
+        [Fact]
+        public async Task AgentWhoseReceiverCannotBeMadeIsClosedAndNotKept()
+        {
+            TestHost.Install();
+            var port = TestHost.FreePort();
+            var receivers = new ReplyingReceivers { Refuse = true };
+            var server = WebAgentSocketServer<WebAgentSocket>.CreateServer(WebAgentSocketFactory.Instance, receivers, port, "agents", 10);
+            server.Start();
+            var refused = new WebAgentSocket();
+            await refused.ConnectAsync(new DnsEndPoint("localhost", port), "agents", null);
+            var closed = await Within(refused.ReceiveAsync(new ArraySegment<byte>(new byte[10])));
+            Assert.True(closed == null || closed.MessageType == WebSocketMessageType.Close);
+
+            receivers.Refuse = false;
+            var served = new WebAgentSocket();
+            await served.ConnectAsync(new DnsEndPoint("localhost", port), "agents", null);
+            while (server.GetSocket(served.SocketGuid) == null) await Task.Delay(10);
+            var kept = server.GetSocket(refused.SocketGuid);
+            var count = server.Count;
+            served.Close();
+            server.Stop();
+            Assert.Null(kept);
+            Assert.Equal(1, count);
         }
     }
 }

@@ -1,7 +1,9 @@
 using System;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using Xunit;
@@ -55,6 +57,7 @@ namespace Alvovio.WebSockets.Tests
             Assert.Equal(1, listener.WSAccepted);
             Assert.Equal(0, listener.InQueue);
             TestHost.CloseWhileReceiving(client, accepted);
+            Assert.ThrowsAny<Exception>(() => client.Send(Encoding.ASCII.GetBytes("late")));
             listener.Close();
             Assert.False(listener.Connected);
         }
@@ -78,6 +81,10 @@ namespace Alvovio.WebSockets.Tests
             Assert.True(((WebAgentSocket.IWebAgentSocketAsyncResult) receiveResult).EndOfMessage);
             Assert.Equal(3, accepted.EndReceive(receiveResult));
             Assert.Equal("abc", Encoding.ASCII.GetString(buffer, 4, 3));
+            Assert.Equal(3, client.EndSend(client.BeginSend(data, 2, 3, SocketFlags.None, null, null)));
+            Assert.Equal(2, accepted.EndReceive(accepted.BeginReceive(buffer, 0, 2, SocketFlags.None, null, null)));
+            Assert.Equal(1, accepted.Receive(buffer, 2, 6, SocketFlags.None));
+            Assert.Equal("abc\0abc", Encoding.ASCII.GetString(buffer, 0, 7));
             TestHost.CloseWhileReceiving(client, accepted);
             listener.Close();
         }
@@ -136,8 +143,7 @@ namespace Alvovio.WebSockets.Tests
             var accepted = listener.Accept();
             var second = Connect(port);
             var buffer = new byte[10];
-            var refused = await second.ReceiveAsync(new ArraySegment<byte>(buffer));
-            Assert.True(refused == null || refused.MessageType == WebSocketMessageType.Close);
+            Assert.Equal(0, second.Receive(buffer, 0, 10, SocketFlags.None));
             Assert.Equal(1, listener.WSAccepted);
             second.Close();
             TestHost.CloseWhileReceiving(first, accepted);
@@ -145,6 +151,26 @@ namespace Alvovio.WebSockets.Tests
             TestHost.CloseWhileReceiving(third, listener.Accept());
             Assert.Equal(2, listener.WSAccepted);
             listener.Close();
+        }
+
+        [Fact]
+        public async Task ConnectsPutTheCallersCertificateCheckBackAndRefuseANameMismatch()
+        {
+            var stalled = new[] { new TcpListener(IPAddress.Loopback, 0), new TcpListener(IPAddress.Loopback, 0) };
+            foreach (var stall in stalled) stall.Start();
+            var skipping = new WebAgentSocket().ConnectAsync(stalled[0].LocalEndpoint, "agents", null, skipCertErrors: true);
+            var skippingPeer = await stalled[0].AcceptTcpClientAsync();
+            var checking = new WebAgentSocket().ConnectAsync(stalled[1].LocalEndpoint, "agents", null);
+            var checkingPeer = await stalled[1].AcceptTcpClientAsync();
+            var certificate = new X509Certificate2(Environment.GetEnvironmentVariable("ALVOVIO_WEBSOCKETS_CERT"));
+            Assert.False(ServicePointManager.ServerCertificateValidationCallback(null, certificate, null, SslPolicyErrors.RemoteCertificateNameMismatch));
+            skippingPeer.Close();
+            await Assert.ThrowsAnyAsync<Exception>(() => skipping);
+            checkingPeer.Close();
+            await Assert.ThrowsAnyAsync<Exception>(() => checking);
+            var left = ServicePointManager.ServerCertificateValidationCallback;
+            Assert.True(left == null || !left(null, certificate, null, SslPolicyErrors.RemoteCertificateNotAvailable));
+            foreach (var stall in stalled) stall.Stop();
         }
 
         [Fact]

@@ -10,6 +10,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -111,7 +112,9 @@ namespace Alvovio.WebSockets
         {
             if (asyncResult is WebAgentSocketAsyncResult asyncRes)
             {
+                asyncRes.CompleteEvent.WaitOne();
                 asyncRes.CompleteEvent.Dispose();
+                if (asyncRes.Error != null) throw asyncRes.Error;
                 return asyncRes.Size;
             }
             return 0;
@@ -177,7 +180,7 @@ namespace Alvovio.WebSockets
 
         public override IAsyncResult BeginReceive(Byte[] buffer, int offset, int size, SocketFlags socketFlags, AsyncCallback callback, object state)
         {
-            var asyncRes = offset > 0 ? new WebAgentSocketAsyncResult(state, size) : new WebAgentSocketAsyncResult(state, buffer);
+            var asyncRes = offset > 0 ? new WebAgentSocketAsyncResult(state, size) : new WebAgentSocketAsyncResult(state, buffer, 0, size);
             Task.Factory.StartNew(() => BeginReceiveImpl(new ArraySegment<byte>(buffer, offset, size), CancellationToken.None, asyncRes, callback), CancellationToken.None, TaskCreationOptions.PreferFairness, TaskScheduler.Current);
             return asyncRes;
         }
@@ -186,7 +189,9 @@ namespace Alvovio.WebSockets
         {
             if (asyncResult is WebAgentSocketAsyncResult asyncRes)
             {
+                asyncRes.CompleteEvent.WaitOne();
                 asyncRes.CompleteEvent.Dispose();
+                if (asyncRes.Error != null) throw asyncRes.Error;
                 return asyncRes.Size;
             }
             return 0;
@@ -219,7 +224,7 @@ namespace Alvovio.WebSockets
 
         public override int Receive(byte[] buffer, int offset, int size, SocketFlags socketFlags)
         {
-            return BeginReceiveImpl(new ArraySegment<byte>(buffer, offset, size), CancellationToken.None).Result.Count;
+            return BeginReceiveImpl(new ArraySegment<byte>(buffer, offset, size), CancellationToken.None).Result?.Count ?? 0;
         }
 
 
@@ -240,20 +245,27 @@ namespace Alvovio.WebSockets
             socket.Options.SetRequestHeader("g", SocketGuid.ToString());
             var uri = new Uri("wss://" + remoteEP.Address() + ":" + (_httpPort != 0 ? _httpPort : (remoteEP.Port() == 0 ? RemotePort.Value : remoteEP.Port())) + "/" + url.Trim('/') + "/?g=" + SocketGuid);
             if (Logger.Default.IsDebugSeverity()) Logger.Default.LogDebug("Try connect to , " + uri + ", totalCount=" + Sockets.Count, nameof(AgentSocket));
-            var curCallback = ServicePointManager.ServerCertificateValidationCallback;
-            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+            lock (CertificateCallbackLock)
             {
-                if (errors == SslPolicyErrors.None || skipCertErrors) return true;
-                if (certificate is X509Certificate2 cert) return cert.Verify();
-                return false;
-            };
+                if (_connecting++ == 0) _callerCertificateCallback = ServicePointManager.ServerCertificateValidationCallback;
+                ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+                {
+                    if (errors == SslPolicyErrors.None || skipCertErrors) return true;
+                    if (errors == SslPolicyErrors.RemoteCertificateChainErrors && certificate is X509Certificate2 cert) return cert.Verify();
+                    return false;
+                };
+            }
             try
             {
                 await socket.ConnectAsync(uri, GetCancelToken(cancelToken)).ConfigureAwait(false);
             }
             finally
             {
-                ServicePointManager.ServerCertificateValidationCallback = curCallback;
+                // the caller's callback comes back only when the last of the concurrent connects is done
+                lock (CertificateCallbackLock)
+                {
+                    if (--_connecting == 0) ServicePointManager.ServerCertificateValidationCallback = _callerCertificateCallback;
+                }
             }
 
             _socket = socket;
@@ -447,6 +459,7 @@ namespace Alvovio.WebSockets
         private async Task<T> ExecuteCommunication<T, TV>(Func<TV, WebAgentSocketAsyncResult, CancellationToken, Task<T>> action, Action<T, TV, WebAgentSocketAsyncResult, AsyncCallback> complete, TV state, WebAgentSocketAsyncResult asyncRes, AsyncCallback callback, CancellationToken cancelToken)
         {
             T res = default(T);
+            Exception error = null;
 
             try
             {
@@ -460,12 +473,13 @@ namespace Alvovio.WebSockets
                     await CloseLight(cancelToken).ConfigureAwait(false);
                 }
                 else if (wex.WebSocketErrorCode == WebSocketError.ConnectionClosedPrematurely)
-                    Logger.Default.LogException("Connection was terminated, socket[" + this + "], action[" + action.Method.Name + "]", wex, nameof(WebAgentSocket), LogType.Error);
+                    Logger.Default.LogException("Connection was terminated, socket[" + this + "], action[" + action.Method.Name + "]", error = wex, nameof(WebAgentSocket), LogType.Error);
                 else
-                    Logger.Default.LogException("WebSocket exception, socket[" + this + "], action[" + action.Method.Name + "]", wex, nameof(WebAgentSocket), LogType.Error);
+                    Logger.Default.LogException("WebSocket exception, socket[" + this + "], action[" + action.Method.Name + "]", error = wex, nameof(WebAgentSocket), LogType.Error);
             }
             catch (Exception ex)
             {
+                error = ex;
                 var msg = "Unknown exception, socket[" + this + "], action[" + action.Method.Name + "]";
 
                 if (Connected) Logger.Default.LogException(msg, ex, nameof(WebAgentSocket), LogType.Error);
@@ -474,6 +488,7 @@ namespace Alvovio.WebSockets
                     if (Logger.Default.IsDebugSeverity(2)) Logger.Default.LogException(msg, ex, nameof(WebAgentSocket), LogType.Debug);
                 }
             }
+            if (asyncRes != null) asyncRes.Error = error;
             try
             {
                 complete(res, state, asyncRes, callback);
@@ -482,6 +497,7 @@ namespace Alvovio.WebSockets
             {
                 Logger.Default.LogException("Complete handler failed to execute, socket[" + this + "], action[" + action.Method.Name + "]", ex, nameof(WebAgentSocket), LogType.Error);
             }
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
             return res;
         }
 
@@ -665,6 +681,7 @@ namespace Alvovio.WebSockets
                         }
                         if (Logger.Default.IsDebugSeverity(1)) Logger.Default.LogDebug("Websocket[" + ctx.Request.GetRemoteAddress() + "] cannot be accepted, because maximum limit was reached, [maximum accepted count="
                                                   + MaximumAccepted + "], [actual accepted count=" + Accepted + "]", "WebAgentSocket.AcceptWebSocket");
+                        ws.WebSocket.Dispose();
                         errorCode = "0x80042011";
                     }
                     catch (Exception e)
@@ -773,7 +790,9 @@ namespace Alvovio.WebSockets
         {
             if (asyncResult is WebAgentSocketAsyncResult asyncRes)
             {
+                asyncRes.CompleteEvent.WaitOne();
                 asyncRes.CompleteEvent.Dispose();
+                if (asyncRes.Error != null) throw asyncRes.Error;
                 return asyncRes.InternalState as IAgentSocket;
             }
             return null;
@@ -793,6 +812,9 @@ namespace Alvovio.WebSockets
         #endregion
 
         private static readonly Task Completed = Task.FromResult(true);
+        private static readonly object CertificateCallbackLock = new object();
+        private static int _connecting;
+        private static RemoteCertificateValidationCallback _callerCertificateCallback;
 
 
         class WebAgentSocketAsyncResult : IWebAgentSocketAsyncResult
@@ -830,6 +852,7 @@ namespace Alvovio.WebSockets
             public Object AsyncState { get; }
             public Boolean CompletedSynchronously => false;
             public bool EndOfMessage { get; set; }
+            public Exception Error { get; set; }
         }
 
         public interface IWebAgentSocketAsyncResult : IAsyncResult

@@ -121,6 +121,7 @@ namespace Alvovio.WebSockets
         {
             if (asyncResult is AsyncResult r)
             {
+                r.CompleteEvent.WaitOne();
                 r.CompleteEvent.Dispose();
                 return r.Socket;
             }

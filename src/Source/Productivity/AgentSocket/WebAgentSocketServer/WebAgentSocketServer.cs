@@ -253,6 +253,10 @@ namespace Alvovio.WebSockets.Server
                         try
                         {
                             var connection = await Connected(agentSocket).ConfigureAwait(false);
+                            lock (_sockets)
+                            {
+                                _sockets.Add(agentSocket.SocketGuid, agentSocket);
+                            }
                             var _ = Task.Factory.StartNew(() => ReceiveData(agentSocket, connection),
                                 System.Threading.CancellationToken.None,
                                 TaskCreationOptions.PreferFairness,
@@ -264,10 +268,7 @@ namespace Alvovio.WebSockets.Server
                             try {
                                 await agentSocket.CloseAsync();
                             } catch { }
-                        }
-                        lock (_sockets)
-                        {
-                            _sockets.Add(agentSocket.SocketGuid, agentSocket);
+                            continue;
                         }
                         if (Logger.Default.IsDebugSeverity(3))
                             Logger.Default.LogDebug($"Opened WS connection from: {agentSocket}, version={agentSocket.WebSocketContext.SecWebSocketVersion}, by={this}");
