@@ -241,7 +241,7 @@ namespace Alvovio.WebSockets
             var socket = new ClientWebSocket();
             socket.Options.KeepAliveInterval = keepAlive == default(TimeSpan) ? Timeout.InfiniteTimeSpan : keepAlive;
             if (clientCerts != null) socket.Options.ClientCertificates = clientCerts;
-            socket.Options.SetBuffer(8192, 8192);
+            socket.Options.SetBuffer(BufferPool.ReceiveBufferSize, BufferPool.SendBufferSize);
             socket.Options.SetRequestHeader("g", SocketGuid.ToString());
             var uri = new Uri("wss://" + remoteEP.Address() + ":" + (_httpPort != 0 ? _httpPort : (remoteEP.Port() == 0 ? RemotePort.Value : remoteEP.Port())) + "/" + url.Trim('/') + "/?g=" + SocketGuid);
             if (Logger.Default.IsDebugSeverity()) Logger.Default.LogDebug("Try connect to , " + uri + ", totalCount=" + Sockets.Count, nameof(AgentSocket));
@@ -666,7 +666,7 @@ namespace Alvovio.WebSockets
                     string errorCode;
                     try
                     {
-                        var ws = await ctx.AcceptWebSocketAsync(null, 8192, TimeSpan.MaxValue).ConfigureAwait(false);
+                        var ws = await ctx.AcceptWebSocketAsync(null, BufferPool.ReceiveBufferSize, TimeSpan.MaxValue).ConfigureAwait(false);
                         if (MaximumAccepted == 0 || Accepted < MaximumAccepted)
                         {
                             lock (_ws)
