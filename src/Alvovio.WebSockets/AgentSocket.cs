@@ -247,13 +247,11 @@ namespace Alvovio.WebSockets
     {
       if (WebSocket.Value != AgentSocketType.Native)
       {
-        IAgentSocket socket = new WebAgentSocket(null, RemotePort.Value);
-        return socket;
+        return new WebAgentSocket(null, RemotePort.Value);
       }
       else
       {
-        IAgentSocket socket = new NativeAgentSocket(addressFamily, socketType, protocolType);
-        return socket;
+        return new NativeAgentSocket(addressFamily, socketType, protocolType);
       }
     }
     public static IAgentSocket CreateServerSocket(AddressFamily addressFamily, SocketType socketType, ProtocolType protocolType)
@@ -262,19 +260,16 @@ namespace Alvovio.WebSockets
       {
         if (WebSocket.Value == AgentSocketType.Mixed)
         {
-          IAgentSocket socket = new MixedServerAgentSocket(addressFamily, socketType, protocolType);
-          return socket;
+          return new MixedServerAgentSocket(addressFamily, socketType, protocolType);
         }
         else
         {
-          IAgentSocket socket = new WebAgentSocket(null, Port.Value);
-          return socket;
+          return new WebAgentSocket(null, Port.Value);
         }
       }
       else
       {
-        IAgentSocket socket = new NativeAgentSocket(addressFamily, socketType, protocolType);
-        return socket;
+        return new NativeAgentSocket(addressFamily, socketType, protocolType);
       }
     }
 

@@ -112,7 +112,7 @@ namespace Alvovio.WebSockets
         {
             AsyncResult res = new AsyncResult(state);
             Task.Factory.StartNew(() => {
-                var task = BeginAccept(res, callback);
+                _ = BeginAccept(res, callback);
             }, CancellationToken.None, TaskCreationOptions.PreferFairness, TaskScheduler.Current);
             return res;
         }

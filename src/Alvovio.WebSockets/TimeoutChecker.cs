@@ -44,7 +44,7 @@ namespace Alvovio.WebSockets
                     _canceled?.Dispose();
 
                     _canceled = new CancellationTokenSource();
-                    var task = Task.Run(new Action(Start));
+                    Task.Run(Start);
                 }
 
                 Kick();

@@ -40,10 +40,9 @@ namespace Alvovio.WebSockets
                 var customAssembly = typeof(HttpListener).Assembly;
                 var type = customAssembly?.GetType("System.Net.WebSockets.WebSocketProtocolComponent");
                 var prop = type?.GetProperty("IsSupported", BindingFlags.Static | BindingFlags.NonPublic);
-                var res = prop?.GetValue(null);
-                if (res is bool)
+                if (prop?.GetValue(null) is bool res)
                 {
-                    return (bool)res;
+                    return res;
                 }
             }
             catch (Exception ex)
@@ -753,8 +752,7 @@ namespace Alvovio.WebSockets
                 {
                     var g = ctx.Item1.Request.QueryString["g"];
                     var socketGuid = !string.IsNullOrEmpty(g) ? new Guid(g) : Guid.NewGuid();
-                    var webs = await socketFactory.CreateWebAgentSocket(socketGuid, ctx.Item1.Request.GetRemoteAddress(), ctx.Item2, ctx.Item1, this).ConfigureAwait(false);
-                    return webs;
+                    return await socketFactory.CreateWebAgentSocket(socketGuid, ctx.Item1.Request.GetRemoteAddress(), ctx.Item2, ctx.Item1, this).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {

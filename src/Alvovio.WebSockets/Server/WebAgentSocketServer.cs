@@ -257,7 +257,7 @@ namespace Alvovio.WebSockets.Server
                             {
                                 _sockets.Add(agentSocket.SocketGuid, agentSocket);
                             }
-                            var _ = Task.Factory.StartNew(() => ReceiveData(agentSocket, connection),
+                            _ = Task.Factory.StartNew(() => ReceiveData(agentSocket, connection),
                                 System.Threading.CancellationToken.None,
                                 TaskCreationOptions.PreferFairness,
                                 TaskScheduler.Current);
