@@ -1,8 +1,8 @@
 using Microsoft.Win32;
 using System;
 using System.Collections.Concurrent;
-using System.    Net;
-using System.  Text;
+using System.Net;
+using System.Text;
 using System.Threading;
 using Alvovio.WebSockets;
 using System.Diagnostics;

@@ -37,8 +37,8 @@ namespace Alvovio.WebSockets
         {
             try
             {
-                var customAssembly = typeof(HttpListener).Assembly;
-                var type = customAssembly?.GetType("System.Net.WebSockets.WebSocketProtocolComponent");
+                var listenerAssembly = typeof(HttpListener).Assembly;
+                var type = listenerAssembly?.GetType("System.Net.WebSockets.WebSocketProtocolComponent");
                 var prop = type?.GetProperty("IsSupported", BindingFlags.Static | BindingFlags.NonPublic);
                 if (prop?.GetValue(null) is bool res)
                 {
@@ -94,7 +94,7 @@ namespace Alvovio.WebSockets
         }
 
 
-        #region Implementation of ISocket
+        #region Implementation of IAgentSocket
 
         public WebSocketContext WebSocketContext { get; }
         public HttpListenerContext HttpContext { get; }
