@@ -123,7 +123,7 @@ namespace Alvovio.WebSockets
                 {
                     return;
                 }
-                var _ = Task.Run(() => Receive(client));
+                _ = Task.Run(() => Receive(client));
             }
         }
 
